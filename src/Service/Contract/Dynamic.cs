@@ -1,0 +1,6 @@
+namespace DALRIVIK.Lead.HHLPSS.Service.Contract.Dynamic;
+
+public enum ServiceConsumedBy
+{
+    WindowsService
+}
