@@ -67,6 +67,7 @@ internal class ELRMonitor : IDisposable
         elrScanner?.Dispose();
 
         Logger.LogInformation(HHLPSSEventIds.ELRMonitorStopped.ToId(), "HHLPSS-ELRService stopped");
+        CompletionStatus?.SetResult(true);
     }
 
     private Process? ActiveRunner { get; set; }
