@@ -63,8 +63,8 @@ public sealed class ServiceTests : IDisposable
             new AppConfigurationProxyV2<ConfigApi>(bindings, config), new AlertEmailProxy(bindings, config));
 
         var api = StartApi("--AppConfig:SMTPNotificationEnabled=false");
-        Assert.True(Create().Start(CancellationToken.None).IsCompleted);
         File.WriteAllText(Path.Combine(Alerts, "a1"), "one");
+        Assert.True(Create().Start(CancellationToken.None).IsCompleted);
         Thread.Sleep(1000);
         Assert.Equal(0, Mails);
         api.Kill();

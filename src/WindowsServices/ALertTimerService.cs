@@ -29,7 +29,8 @@ internal sealed class AlertTimerService
         AlertEmailService = alertEmailService;
         try
         {
-            AlertEmailService.SendUnemailedAlerts();
+            if (bool.TryParse(AppConfig.GetByKey(AppConfigKeys.SMTPNotificationEnabled.ToSimpleRequest()).CheckErrorAndThrow().AppValue, out var enabled) && enabled)
+                AlertEmailService.SendUnemailedAlerts();
         }
         catch (RemoteServiceOtherException ex)
         {
