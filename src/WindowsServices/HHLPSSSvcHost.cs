@@ -11,7 +11,7 @@ internal class HHLPSSSvcHost : BackgroundService
     public AlertTimerService AlertTimerService { get; }
     public ELRMonitor ElrMonitor { get; }
 
-    public HHLPSSSvcHost(ILogger<HHLPSSSvcHost> logger, AlertTimerService alertTimer, ELRMonitor elrMonitor, IConfiguration cfg2)
+    public HHLPSSSvcHost(ILogger<HHLPSSSvcHost> logger, AlertTimerService alertTimer, ELRMonitor elrMonitor, IConfiguration configuration)
     {
         Logger = logger;
         AlertTimerService = alertTimer;
