@@ -1,4 +1,3 @@
-using System.Timers;
 using DALRIVIK.Lead.HHLPSS.Service.Contract;
 using DALRIVIK.Lead.HHLPSS.Service.Contract.Alerts;
 using DALRIVIK.Lead.HHLPSS.Service.Contract.Enums;
@@ -32,7 +31,7 @@ internal sealed class AlertTimerService
             if (bool.TryParse(AppConfig.GetByKey(AppConfigKeys.SMTPNotificationEnabled.ToSimpleRequest()).CheckErrorAndThrow().AppValue, out var enabled) && enabled)
                 AlertEmailService.SendUnemailedAlerts();
         }
-        catch (RemoteServiceOtherException ex)
+        catch (RemoteServiceOtherException)
         {
             throw;
         }
@@ -58,7 +57,7 @@ internal sealed class AlertTimerService
             {
                 return Task.CompletedTask; //Skip all other work if not enabled
             }
-            var sql = bool.TryParse(useSql, out var bSql) && bSql ? true : false;
+            var sql = bool.TryParse(useSql, out var bSql) && bSql;
             if (sql)
             {
                 var ret = SqlAlertNotification.EnableNotifications().CheckErrorAndThrow();
@@ -91,16 +90,16 @@ internal sealed class AlertTimerService
     {
         var nextElementVal = AppConfig.GetByKey(AppConfigKeys.NextElementQueryDelay.ToSimpleRequest()).CheckErrorAndThrow().AppValue;
 
-        var kvp = double.Parse(nextElementVal);
+        var intervalMilliSeconds = double.Parse(nextElementVal);
 
         //Value of 0 or less means Disabled
-        if (kvp > 0.0)
+        if (intervalMilliSeconds > 0.0)
         {
-            emailTimer = new Timer { Interval = kvp };
+            emailTimer = new Timer { Interval = intervalMilliSeconds };
 
-            emailTimer.Elapsed += (object o, ElapsedEventArgs e) => { AlertEmailService.SendUnemailedAlerts(); };
+            emailTimer.Elapsed += (o, e) => { AlertEmailService.SendUnemailedAlerts(); };
             emailTimer.Start();
-            LoggerService.LogInformation("Started AlterTimer with a query every {sleepTimeSec} seconds", kvp / 1000.0);
+            LoggerService.LogInformation("Started AlterTimer with a query every {sleepTimeSec} seconds", intervalMilliSeconds / 1000.0);
         }
         else
         {
